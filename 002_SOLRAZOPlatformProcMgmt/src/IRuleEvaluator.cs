@@ -1,0 +1,7 @@
+namespace SOLRAZO.Platform.ProcMgmt
+{
+    interface IRuleEvaluator
+    {
+        RuleResult EvaluateResult(WhitelistRule whiteListRule, AppCtrlEvalInfo appCtrlEvalInfo);
+    }
+}

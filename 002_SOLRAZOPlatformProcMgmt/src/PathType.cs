@@ -1,0 +1,8 @@
+namespace SOLRAZO.Platform.ProcMgmt
+{
+    public enum PathType
+    {
+        FOLDER = 0,
+        EXECUTABLE
+    }
+}

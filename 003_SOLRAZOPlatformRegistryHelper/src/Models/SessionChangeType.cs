@@ -1,0 +1,12 @@
+namespace SOLRAZO.Platform.RegistryHelper.Models
+{
+    public enum SessionChangeType
+    {
+        Connect,
+        Reconnect,
+        Disconnect,
+        Lock,
+        Logout,
+        Unlock
+    }
+}
