@@ -43,5 +43,24 @@ namespace Security.Tests
             Assert.Equal(-1, uninstall.ResponseCode);
             Assert.StartsWith("Not a valid request to un-install the certificate", uninstall.ResponseMessage);
         }
+
+        [Fact]
+        public void ServiceIsInstalledStartedStoppedAndRemoved()
+        {
+            const string name = "SecurityTestsService";
+
+            ServiceOperation.InstallAndStartService(name, "Security tests", "/bin/true", false);
+            Assert.Equal(ServiceState.Running, ServiceOperation.GetServiceStatus(name));
+            ServiceOperation.InstallAndStartService(name, "Security tests", "/bin/true", false);
+
+            ServiceOperation.StopService(name);
+            Assert.Equal(ServiceState.Stopped, ServiceOperation.GetServiceStatus(name));
+            ServiceOperation.StopService(name);
+
+            ServiceOperation.Uninstall(name);
+            Assert.False(ServiceOperation.ServiceIsInstalled(name));
+            Assert.Equal(ServiceState.NotFound, ServiceOperation.GetServiceStatus(name));
+            Assert.Throws<Exception>(() => ServiceOperation.StopAndUninstallService(name));
+        }
     }
 }

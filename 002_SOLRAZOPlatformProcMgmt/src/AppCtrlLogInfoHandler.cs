@@ -242,7 +242,7 @@ namespace SOLRAZO.Platform.ProcMgmt
 
                         try
                         {
-                            if (log.Action == ACTION.ACTION_BLOCK && log.ReasonCode == REASONCODE.ID_BLOCK)
+                            if (log.Action == ACTION.BLOCK_EXECUTION && log.ReasonCode == REASONCODE.ID_BLOCK)
                             {
                                 using (System.Diagnostics.Process p = System.Diagnostics.Process.GetProcessById(log.Pid))
                                 {

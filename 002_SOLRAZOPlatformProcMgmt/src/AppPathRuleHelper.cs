@@ -8,7 +8,7 @@ namespace SOLRAZO.Platform.ProcMgmt
         public static List<AppInfo> MergeRuleList(List<string> allowedList, List<string> blockedList, RuleEvaluationOrder order)
         {
             List<AppInfo> ruleList = new List<AppInfo>();
-            if (order == RuleEvaluationOrder.FirstAllowed)
+            if (order == RuleEvaluationOrder.ALLOWED_LIST)
             {
                 ruleList.AddRange(allowedList.Select(path => new AppInfo() { AppPath = GetExpandedPath(path), Action = ACTION.ALLOW_EXECUTION }));
 
@@ -40,7 +40,7 @@ namespace SOLRAZO.Platform.ProcMgmt
                 {
                     rule.Path = GetExpandedPath(rule.Path);
 
-                    if (rule.Type == PathRuleType.Directory)
+                    if (rule.Type == PathType.FOLDER)
                     {
                         if (!(rule.Path.EndsWith("*")))
                         {

@@ -1,5 +1,4 @@
 using SOLRAZO.Platform.Logging;
-using SOLRAZO.Platform.Logging.Processor;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 

@@ -5,17 +5,6 @@ using System.Runtime.InteropServices;
 namespace SOLRAZO.Platform.ProcMgmt
 {
     [Serializable()]
-    internal enum ACTION
-    {
-        [Description(ProcessMgmtConstants.APP_CTRL_ACTION_ALLOW)]
-        ALLOW = 0,
-        [Description(ProcessMgmtConstants.APP_CTRL_ACTION_BLOCK)]
-        BLOCK = 1,
-        [Description(ProcessMgmtConstants.APP_CTRL_ACTION_DEFAULT)]
-        PENDING = 2
-    }
-
-    [Serializable()]
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     internal struct DriverHandlerInfo
     {
@@ -60,7 +49,9 @@ namespace SOLRAZO.Platform.ProcMgmt
         [Description("Blocked to execute, as session ID not extracted due to process token is NULL")]
         WTS_NOT_EXTRACTED_PTOKEN_NULL = 16,
         [Description("Blocked to execute, as session ID not extracted due to token extraction error")]
-        WTS_NOT_EXTRACTED_TOKEN_ERROR = 17
+        WTS_NOT_EXTRACTED_TOKEN_ERROR = 17,
+        [Description("Blocked to execute, as session ID of the process is not identified")]
+        ID_BLOCK = 18
     }
 
 }

@@ -5,7 +5,7 @@ namespace SOLRAZO.Platform.ProcMgmt
 {
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     [Serializable()]
-    public struct WhitelistRule : IComparable
+    public partial class WhitelistRule : IComparable
     {
         public int Priority;
         public PathType PathType;

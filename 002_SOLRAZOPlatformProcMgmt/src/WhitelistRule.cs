@@ -9,10 +9,13 @@ namespace SOLRAZO.Platform.ProcMgmt
         ALLOW_EXECUTION,
 
         [System.ComponentModel.Description("Block application")]
-        BLOCK_EXECUTION
+        BLOCK_EXECUTION,
+
+        [System.ComponentModel.Description("Report application")]
+        REPORTED_MODE
     }
 
-    public class WhitelistRule
+    public partial class WhitelistRule
     {
         public PathType Type { get; set; }
         public string Name { get; set; }
