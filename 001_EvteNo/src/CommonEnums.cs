@@ -22,40 +22,4 @@ namespace EvteNo
         APWL_ERROR = 3,
         APWL_COMMAND_DATA_CORRUPTED = 4
     }
-
-    public enum Architecture
-    {
-        unknown,
-        _32bit,
-        _64bit
-    };
-
-    public enum LanguageCode
-    {
-        Unknown = 0,
-        ENGLISH = 409,
-        JAPANESE = 411,
-    }
-
-    public enum OSFamily
-    {
-        unknown,
-        Windows,
-        Linux
-    };
-    public enum OSType
-    {
-        Windows_7,
-        Windows_8,
-        Windows_8_1,
-        Windows_10,
-        Windows_11,
-        Windows_Server_8,
-        Windows_Server_12,
-        Windows_Server_16,
-        Windows_Server_19,
-        Windows_Server_22,
-        Unknown
-    };
-
 }

@@ -4,21 +4,6 @@ using Newtonsoft.Json;
 
 namespace EvteNo
 {
-    public enum AppCommand
-    {
-        UNKNOWN,
-        INITIALIZE_APPWHITELIST_OPERATION,
-        UN_INITIALIZE_APPWHITELIST_OPERATION,
-        APP_WHITELIST_DATA,
-        ARS_CONFIGURATION,
-        CLEAR_APP_WHITELIST_DATA,
-        NOTIFICATION_MESSAGE,
-        STOP_APPLICATION,
-        UPDATE_SHOW_NOTIFICATION_STATE,
-        MONITOR_PROCESS,
-        MONITOR_HYSECURE_CLIENT_STATE,
-    }
-
     public class CommunicationData
     {
         public int Command { get; set; }

@@ -39,7 +39,7 @@ namespace EvteNo
                     continue;
                 }
 
-                if (info.State == PROCSTATE.PROCSTATE_CREATE)
+                if (info.State == PROCSTATE.PROC_STARTED)
                 {
                     UpdateMonitoringDictionary(info.ProcessPath, info.Pid, info.SessionID);
                 }

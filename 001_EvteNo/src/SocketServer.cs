@@ -94,16 +94,18 @@ namespace EvteNo
                     // All the data has been read from the
                     // client.
                     Logger.Instance.Debug($"Read [{content.Length}] bytes from socket, Data : [{content}]");
-                    CommunicationData data = GetCommunicationData(content);
+                    Models.CommunicationData data = GetCommunicationData(content);
                     int result = (int)ProcessCommand(data);
 
-                    Send(handler, result.ToString());
+                    IAsyncResult sendResult = Send(handler, result.ToString());
 
                     if(data != null && data.CommandEnum == AppCommand.STOP_APPLICATION)
                     {
                         Logger.Instance.Info("Closing the application as per the command recieved");
                         RegistryHelper.UpdateValueHKLM(RegistryHelper.PortNumberKey, "");
 
+                        // Let the answer reach the client before the process ends
+                        sendResult.AsyncWaitHandle.WaitOne();
                         Environment.Exit(0);
                         Logger.Instance.Info("Application exit command is executed");
                         return;
@@ -118,13 +120,13 @@ namespace EvteNo
             }
         }
 
-        private static void Send(Socket handler, String data)
+        private static IAsyncResult Send(Socket handler, String data)
         {
             // Convert the string data to byte data using ASCII encoding.
             byte[] byteData = Encoding.ASCII.GetBytes(data);
 
             // Begin sending the data to the remote device.
-            handler.BeginSend(byteData, 0, byteData.Length, 0,
+            return handler.BeginSend(byteData, 0, byteData.Length, 0,
                 new AsyncCallback(SendCallback), handler);
         }
 
@@ -149,7 +151,7 @@ namespace EvteNo
             }
         }
 
-        private static CommunicationData GetCommunicationData(string socketData)
+        private static Models.CommunicationData GetCommunicationData(string socketData)
         {
             try
             {
@@ -157,7 +159,7 @@ namespace EvteNo
                 {
                     socketData = socketData.Substring(0, socketData.LastIndexOf("<EOM>"));
                 }
-                return JsonConvert.DeserializeObject<CommunicationData>(socketData);
+                return JsonConvert.DeserializeObject<Models.CommunicationData>(socketData);
             }
             catch (Exception ex)
             {
@@ -167,7 +169,7 @@ namespace EvteNo
             }
         }
 
-        private static AppCommandResponse ProcessCommand(CommunicationData data)
+        private static AppCommandResponse ProcessCommand(Models.CommunicationData data)
         {
             if (data == null)
             {

@@ -1,0 +1,8 @@
+using System;
+
+namespace EvteNo
+{
+    public class CloseDialogsArgs : EventArgs
+    {
+    }
+}
