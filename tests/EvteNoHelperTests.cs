@@ -89,7 +89,7 @@ namespace Security.Tests
             ProcessMonitoringHelper.HySecurePID = null;
             ProcessMonitoringHelper.HySecureClientSessionID = null;
             Assert.False(ProcessMonitoringHelper.IsAllProcessRunning(CriticalProcess("/bin/sleep")));
-            Assert.Equal(0, NotificationHelper.NotificationInfos.Count);
+            Assert.Empty(NotificationHelper.NotificationInfos);
         }
 
         [Fact]

@@ -106,7 +106,7 @@ namespace Security.Tests
                 Assert.Equal(TestHelper.CopySleep("blocked"), log.ProcessPath);
                 Assert.Equal(ACTION.BLOCK_EXECUTION, log.Action);
                 Assert.Equal(REASONCODE.BLOCKED_WITH_EXECUTABLE_MATCH, log.ReasonCode);
-                Assert.Equal(0, logs.Count);
+                Assert.Empty(logs);
             }
             finally
             {
