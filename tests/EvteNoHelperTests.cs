@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -183,20 +184,40 @@ namespace Security.Tests
             Directory.CreateDirectory(folder);
             string unsigned = Path.Combine(folder, "unsigned.dll");
             string signed = Path.Combine(folder, "signed.dll");
+            string altered = Path.Combine(folder, "altered.dll");
             string text = Path.Combine(folder, "abc.txt");
             File.Copy(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "SOLRAZO.Platform.Logging.dll"), unsigned, true);
             File.WriteAllText(text, "abc");
             File.Delete(signed);
             RunCommand("openssl", "req -x509 -newkey rsa:2048 -nodes -days 1 -subj \"/CN=Security Tests Signer\" -keyout " + folder + "/key.pem -out " + folder + "/cert.pem");
             RunCommand("osslsigncode", "sign -certs " + folder + "/cert.pem -key " + folder + "/key.pem -in " + unsigned + " -out " + signed);
+            byte[] content = File.ReadAllBytes(signed);
+            content[0x200] ^= 0xFF;
+            File.WriteAllBytes(altered, content);
 
-            var signedInfo = EvteNo.GenericHelper.GetFileInfo(signed);
+            // Signed by a certificate that isn't trusted
+            Assert.Empty(EvteNo.GenericHelper.GetFileInfo(signed).SignedByInfos);
 
-            Assert.Equal("900150983CD24FB0D6963F7D28E17F72", EvteNo.GenericHelper.GetFileInfo(text).Md5Sum);
-            Assert.Equal("1.0.0.0", signedInfo.Version);
-            Assert.Equal(new[] { "Security Tests Signer" }, signedInfo.SignedByInfos);
-            Assert.Empty(EvteNo.GenericHelper.GetFileInfo(unsigned).SignedByInfos);
-            Assert.Null(EvteNo.GenericHelper.GetFileInfo(" "));
+            var signer = new X509Certificate2(Path.Combine(folder, "cert.pem"));
+            var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            roots.Open(OpenFlags.ReadWrite);
+            roots.Add(signer);
+            try
+            {
+                var signedInfo = EvteNo.GenericHelper.GetFileInfo(signed);
+
+                Assert.Equal("900150983CD24FB0D6963F7D28E17F72", EvteNo.GenericHelper.GetFileInfo(text).Md5Sum);
+                Assert.Equal("1.0.0.0", signedInfo.Version);
+                Assert.Equal(new[] { "Security Tests Signer" }, signedInfo.SignedByInfos);
+                Assert.Empty(EvteNo.GenericHelper.GetFileInfo(altered).SignedByInfos);
+                Assert.Empty(EvteNo.GenericHelper.GetFileInfo(unsigned).SignedByInfos);
+                Assert.Null(EvteNo.GenericHelper.GetFileInfo(" "));
+            }
+            finally
+            {
+                roots.Remove(signer);
+                roots.Close();
+            }
         }
     }
 }

@@ -1,5 +1,8 @@
 using Newtonsoft.Json;
 using System.Diagnostics;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace Security.Tests
@@ -82,6 +85,21 @@ namespace Security.Tests
                 TestHelper.Stop(blocked);
                 TestHelper.Stop(allowed);
             }
+        }
+
+        [Fact]
+        public void ConnectionResetBeforeTheEndOfACommandLeavesTheProgramAnswering()
+        {
+            var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            client.Connect("127.0.0.1", _evteNo.Port);
+            client.Send(Encoding.ASCII.GetBytes("{\"command\":1"));
+            Thread.Sleep(500);
+            client.LingerState = new LingerOption(true, 0);
+            client.Close();
+            Thread.Sleep(1000);
+
+            Assert.False(_evteNo.Process.HasExited);
+            Assert.Equal("2", _evteNo.Send(7, "1"));
         }
 
         [Fact]

@@ -108,7 +108,7 @@ namespace EvteNo
                         if (sig != null)
                         {
                             Signature authSignature = (Signature)sig.BaseObject;
-                            if (authSignature != null)
+                            if (authSignature != null && authSignature.Status == SignatureStatus.Valid)
                             {
                                 X509Certificate2 cert = authSignature.SignerCertificate;
                                 if (cert != null)

@@ -56,7 +56,10 @@ namespace EvteNo
                     {
                         if(IsProcessScanningInProgress)
                         {
-                            IntermediateClosedProcess.Add(info);
+                            lock (IntermediateClosedProcess)
+                            {
+                                IntermediateClosedProcess.Add(info);
+                            }
                         }
                         else
                         {
@@ -198,15 +201,18 @@ namespace EvteNo
                 IsProcessScanningInProgress = false;
             }
 
-            foreach (var closedProcInfo in IntermediateClosedProcess)
+            lock (IntermediateClosedProcess)
             {
-                if(IsAllInstanceOfMonitoredProcessClosed(closedProcInfo))
+                foreach (var closedProcInfo in IntermediateClosedProcess)
                 {
-                    return false;
+                    if(IsAllInstanceOfMonitoredProcessClosed(closedProcInfo))
+                    {
+                        return false;
+                    }
                 }
-            }
 
-            IntermediateClosedProcess.Clear(); ;
+                IntermediateClosedProcess.Clear(); ;
+            }
 
             return true;
         }

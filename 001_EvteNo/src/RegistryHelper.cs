@@ -36,6 +36,10 @@ namespace EvteNo
                     Logger.Instance.Error($"[Registry] Error occured while reading the local machine registry [{ex.Message}]");
                     Logger.Instance.Debug($"[Registry] Error occured while reading the local machine registry [{ex.Message}]");
                 }
+                finally
+                {
+                    ni?.Dispose();
+                }
             }
         }
 
@@ -105,6 +109,10 @@ namespace EvteNo
                 {
                     Logger.Instance.Error($"[Registry] Error occured while updating the registry value in current user {keyValue} : {value} error {ex}");
                 }
+                finally
+                {
+                    ni?.Dispose();
+                }
             }
         }
 
@@ -126,6 +134,10 @@ namespace EvteNo
                 catch (Exception ex)
                 {
                     Logger.Instance.Error($"[Registry] Error occured while updating the registry value in local machine {keyValue} : {value} error {ex}");
+                }
+                finally
+                {
+                    ni?.Dispose();
                 }
             }
         }
@@ -150,6 +162,10 @@ namespace EvteNo
                 {
                     Logger.Instance.Info($"[Registry] Record not exist in the current user registry [{keyValue}]");
                 }
+                finally
+                {
+                    ni?.Dispose();
+                }
             }
             return null;
         }
@@ -173,6 +189,10 @@ namespace EvteNo
                 catch (Exception)
                 {
                     Logger.Instance.Info($"[Registry] Record not exist in the local machine registry [{keyValue}]");
+                }
+                finally
+                {
+                    ni?.Dispose();
                 }
             }
             return null;

@@ -78,7 +78,16 @@ namespace EvteNo
             Socket handler = state.workSocket;
 
             // Read data from the client socket.
-            int bytesRead = handler.EndReceive(ar);
+            int bytesRead = 0;
+            try
+            {
+                bytesRead = handler.EndReceive(ar);
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Error("Error occured while reading the data: [" + ex.Message + "]");
+                Logger.Instance.Debug($"Error occured while reading the data: [{ex}]");
+            }
 
             if (bytesRead > 0)
             {
@@ -117,6 +126,11 @@ namespace EvteNo
                     handler.BeginReceive(state.buffer, 0, 1024, 0,
                         new AsyncCallback(ReadCallback), state);
                 }
+            }
+            else
+            {
+                // The client closed or reset the connection before the end of the command
+                handler.Close();
             }
         }
 

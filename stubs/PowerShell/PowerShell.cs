@@ -1,12 +1,14 @@
 // Stand-in for Windows PowerShell (System.Management.Automation), which this host lacks. The project runs
-// only one command, Get-AuthenticodeSignature -FilePath F; this reads the file's Authenticode signer for
-// real. Any other command fails as PowerShell does for a command it does not know.
+// only one command, Get-AuthenticodeSignature -FilePath F; this reads the file's Authenticode signer and
+// checks its signature for real, against Mono's trusted roots. Any other command fails as PowerShell does
+// for a command it does not know.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using Mono.Security.Authenticode;
 
 namespace System.Management.Automation
 {
@@ -47,7 +49,7 @@ namespace System.Management.Automation
             object filePath;
             if (_parameters.TryGetValue("FilePath", out filePath) && File.Exists(filePath as string))
             {
-                var signature = new Signature();
+                var signature = new Signature() { Status = GetStatus((string)filePath) };
                 try
                 {
                     signature.SignerCertificate = new X509Certificate2(X509Certificate.CreateFromSignedFile((string)filePath));
@@ -59,6 +61,28 @@ namespace System.Management.Automation
                 results.Add(new PSObject(signature));
             }
             return results;
+        }
+
+        private static SignatureStatus GetStatus(string filePath)
+        {
+            // The trusted roots as they are now, as on Windows, not as Mono read them first
+            Mono.Security.X509.X509StoreManager.CurrentUser.TrustedRoot.Clear();
+            Mono.Security.X509.X509StoreManager.LocalMachine.TrustedRoot.Clear();
+
+            // Mono's reason: 0 valid, 1 not signed, 2 hash mismatch, 6 root not trusted
+            switch (new AuthenticodeDeformatter(filePath).Reason)
+            {
+                case 0:
+                    return SignatureStatus.Valid;
+                case 1:
+                    return SignatureStatus.NotSigned;
+                case 2:
+                    return SignatureStatus.HashMismatch;
+                case 6:
+                    return SignatureStatus.NotTrusted;
+                default:
+                    return SignatureStatus.UnknownError;
+            }
         }
 
         public void Dispose()
@@ -79,6 +103,17 @@ namespace System.Management.Automation
     public sealed class Signature
     {
         public X509Certificate2 SignerCertificate { get; internal set; }
+
+        public SignatureStatus Status { get; internal set; }
+    }
+
+    public enum SignatureStatus
+    {
+        Valid,
+        UnknownError,
+        NotSigned,
+        HashMismatch,
+        NotTrusted
     }
 
     public class CommandNotFoundException : Exception

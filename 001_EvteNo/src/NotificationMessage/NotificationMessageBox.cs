@@ -24,9 +24,10 @@ namespace EvteNo.NotificationMessage
             Rectangle workingArea = Screen.PrimaryScreen.WorkingArea;
             Location = new Point(workingArea.Right - Width - 10, workingArea.Bottom - Height - 10);
 
+            bool iconFromFile = !string.IsNullOrWhiteSpace(notification.IconPath) && File.Exists(notification.IconPath);
             var image = new PictureBox()
             {
-                Image = !string.IsNullOrWhiteSpace(notification.IconPath) && File.Exists(notification.IconPath) ? Image.FromFile(notification.IconPath) : Resources.Capture,
+                Image = iconFromFile ? Image.FromFile(notification.IconPath) : Resources.Capture,
                 SizeMode = PictureBoxSizeMode.Zoom,
                 Bounds = new Rectangle(12, 12, 48, 48)
             };
@@ -35,6 +36,11 @@ namespace EvteNo.NotificationMessage
             var closeButton = new Button() { Image = Resources.closeButton, FlatStyle = FlatStyle.Flat, Bounds = new Rectangle(388, 8, 24, 24) };
             closeButton.FlatAppearance.BorderSize = 0;
             closeButton.Click += (sender, e) => Close();
+            if (iconFromFile)
+            {
+                // The picture box leaves the image it is given, and with it the icon file, open
+                image.Disposed += (sender, e) => image.Image.Dispose();
+            }
             Controls.AddRange(new Control[] { image, title, message, closeButton });
 
             _closeTimer = new Timer() { Interval = AppConfiguration.ShowNotificationMessageDialogTime * 1000 };
