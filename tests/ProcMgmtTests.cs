@@ -185,9 +185,19 @@ namespace Security.Tests
         [InlineData("*\\tool.exe", "c:\\apps\\tool.exe", true)]
         [InlineData("c:\\apps\\*", "c:\\apps\\tool.exe", true)]
         [InlineData("c:\\apps\\*", "c:\\other\\tool.exe", false)]
+        [InlineData("*", "c:\\apps\\tool.exe", true)]
         public void RulePatternsMatchExactlyOrByWildcard(string pattern, string path, bool matched)
         {
             Assert.Equal(matched, AppPathRuleHelper.IsRuleMatched(pattern, path));
+        }
+
+        [Fact]
+        public void DriverCharactersReadAsTheirTextUpToTheEnd()
+        {
+            char[] path = new char[513];
+            "C:\\Apps\\Tool.exe".CopyTo(0, path, 0, 16);
+
+            Assert.Equal("C:\\Apps\\Tool.exe", GenericHelper.UnicodeCharToString(path));
         }
 
         [Fact]

@@ -23,7 +23,7 @@ namespace SOLRAZO.Platform.ProcMgmt
         public byte version;
         public int count;
         public byte moreRecordExist;
-        [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.I1, SizeConst = 5)]
+        [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.Struct, SizeConst = 5)]
         public APPCTRLEVALINFO[] appCtrlEvalInfo;
     }
 

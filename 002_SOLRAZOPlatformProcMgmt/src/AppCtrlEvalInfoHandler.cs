@@ -175,6 +175,7 @@ namespace SOLRAZO.Platform.ProcMgmt
                                 if (status == 0)
                                 {
                                     LogHelper.Error(string.Format("FetchAndUpdateAppCtrlEvalInfo() failed with error code : [{0}]", Marshal.GetLastWin32Error()));
+                                    _MoreRecordExist = false;
                                 }
                                 else
                                 {

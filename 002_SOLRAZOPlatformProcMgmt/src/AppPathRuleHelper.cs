@@ -88,7 +88,7 @@ namespace SOLRAZO.Platform.ProcMgmt
                 return true;
             }
 
-            if (pattern.StartsWith("*") && pattern.EndsWith("*"))
+            if (pattern.Length > 1 && pattern.StartsWith("*") && pattern.EndsWith("*"))
             {
                 if (match.Contains(pattern.Substring(1, pattern.Length - 2)))
                 {

@@ -14,7 +14,7 @@ namespace SOLRAZO.Platform.ProcMgmt
 
         public static string FromDevicePath(string devicePath)
         {
-            var drive = Array.Find(DriveInfo.GetDrives(), d => devicePath.StartsWith(GetDevicePath(d), StringComparison.InvariantCultureIgnoreCase));
+            var drive = Array.Find(DriveInfo.GetDrives(), d => devicePath.StartsWith(GetDevicePath(d) + "\\", StringComparison.InvariantCultureIgnoreCase));
             if (drive == null) return null;
             return ReplaceFirst(devicePath, GetDevicePath(drive), GetDriveLetter(drive));
         }
@@ -86,7 +86,7 @@ namespace SOLRAZO.Platform.ProcMgmt
 
             lock (_systemDriverDictionaryLock)
             {
-                var driveMatch = systemDriveDictionary.Where(systemDrive => processPath.StartsWith(systemDrive.Value)).FirstOrDefault();
+                var driveMatch = systemDriveDictionary.Where(systemDrive => processPath.StartsWith(systemDrive.Value + "\\")).FirstOrDefault();
                 if (driveMatch.Value != null)
                 {
                     return ReplaceFirst(processPath, driveMatch.Value, driveMatch.Key);
@@ -96,7 +96,7 @@ namespace SOLRAZO.Platform.ProcMgmt
             lock (_systemDriverDictionaryLock)
             {
                 UpdateSystemDriveMap();
-                var driveMatch = systemDriveDictionary.Where(systemDrive => processPath.StartsWith(systemDrive.Value)).FirstOrDefault();
+                var driveMatch = systemDriveDictionary.Where(systemDrive => processPath.StartsWith(systemDrive.Value + "\\")).FirstOrDefault();
                 if (driveMatch.Value != null)
                 {
                     return ReplaceFirst(processPath, driveMatch.Value, driveMatch.Key);

@@ -37,9 +37,7 @@ namespace SOLRAZO.Platform.ProcMgmt
              
             try
             {
-                byte[] utfBytes = Encoding.UTF8.GetBytes(chars);
-                byte[] bytes = Encoding.Convert(Encoding.Unicode, Encoding.UTF8, utfBytes);
-                str = Encoding.UTF8.GetString(bytes, 0, bytes.Length);
+                str = new string(chars);
                 str = str.Substring(0, str.IndexOf('\0'));
             }
             catch (Exception ex)

@@ -203,7 +203,7 @@ namespace SOLRAZO.Platform.ProcMgmt
                         {
                             LogHelper.Error("StartAppControlMgmt() : Error occured while enabling the process contoral feature of driver");
 
-                            LibData.IsStopAppCtrlEvalEvent = false;
+                            LibData.IsStopAppCtrlEvalEvent = true;
                         }
                     }
                 }
@@ -653,7 +653,7 @@ namespace SOLRAZO.Platform.ProcMgmt
                 {
                     LogHelper.Error("StartAppControlMgmt() : Error occured while enabling the process monitoring feature of driver");
 
-                    LibData.IsStopAppCtrlEvalEvent = false;
+                    LibData.IsStopProcMonitorLogEvent = true;
                 }
             }
             else

@@ -29,7 +29,7 @@ namespace SOLRAZO.Platform.ProcMgmt
         public byte version;
         public int count;
         public byte moreRecordExist;
-        [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.I1, SizeConst = 10)]
+        [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.Struct, SizeConst = 10)]
         public PROCMONITORLOGINFO[] procMonitorLogInfo;
     }
 

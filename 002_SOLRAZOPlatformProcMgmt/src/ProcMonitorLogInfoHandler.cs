@@ -172,6 +172,7 @@ namespace SOLRAZO.Platform.ProcMgmt
                                 if (status == 0)
                                 {
                                     LogHelper.Error(string.Format("FetchAndUpdateProcMonitorLogInfo() failed with error code : [{0}]", Marshal.GetLastWin32Error()));
+                                    _MoreRecordExist = false;
                                 }
                                 else
                                 {

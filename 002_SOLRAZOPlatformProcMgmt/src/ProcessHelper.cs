@@ -13,8 +13,10 @@ namespace SOLRAZO.Platform.ProcMgmt
     {
         public static Process GetParentProcess(int id)
         {
-            Process proc = Process.GetProcessById(id);
-            return GetParentProcess(proc.Handle);
+            using (Process proc = Process.GetProcessById(id))
+            {
+                return GetParentProcess(proc.Handle);
+            }
         }
 
         public static Process GetParentProcess(IntPtr handle)
@@ -61,7 +63,15 @@ namespace SOLRAZO.Platform.ProcMgmt
 
         public static int GetParentProcessId(Process process)
         {
-            int id = GetParentProcessId(process.Handle);
+            int id = 0;
+            try
+            {
+                id = GetParentProcessId(process.Handle);
+            }
+            catch (Exception)
+            {
+                // full access is refused, the limited access below is tried
+            }
 
             if (id == 0)
             {
@@ -150,6 +160,8 @@ namespace SOLRAZO.Platform.ProcMgmt
 
                             LogHelper.Debug(string.Format("GetProcesses() Error occured while getting the processes info for PID [{0}] for session [{1}] name [{2}] Error [{3}]", proc.Id, wtsID, proc.ProcessName, exp));
                         }
+
+                        proc.Dispose();
                     }
                 }
             }
@@ -187,6 +199,8 @@ namespace SOLRAZO.Platform.ProcMgmt
                             LogHelper.Error(string.Format("GetNonSystemProcesses() Error occured while getting the processes info for PID [{0}] for session [{1}] name [{2}] Error [{3}]", proc.Id, proc.SessionId, proc.ProcessName, ex.Message));
                             LogHelper.Debug(string.Format("GetNonSystemProcesses() Error occured while getting the processes info for PID [{0}] for session [{1}] name [{2}] Error [{3}]", proc.Id, proc.SessionId, proc.ProcessName, ex));
                         }
+
+                        proc.Dispose();
                     }
                 }
             }
@@ -282,7 +296,8 @@ namespace SOLRAZO.Platform.ProcMgmt
                     catch (Exception)
                     {
                         using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(string.Format("SELECT ExecutablePath FROM Win32_Process WHERE ProcessId = {0}", process.Id)))
-                            foreach (ManagementObject processInformation in searcher.Get())
+                        using (ManagementObjectCollection processInformations = searcher.Get())
+                            foreach (ManagementObject processInformation in processInformations)
                                 if (processInformation["ExecutablePath"] != null)
                                 {
                                     return processInformation["ExecutablePath"].ToString();
@@ -333,6 +348,8 @@ namespace SOLRAZO.Platform.ProcMgmt
 
                             LogHelper.Debug(string.Format("GetProcesses() Error occured while getting the processes info for PID [{0}] for session [{1}] name [{2}] Error [{3}]", proc.Id, proc.SessionId, proc.ProcessName, exp));
                         }
+
+                        proc.Dispose();
                     }
                 }
             }
@@ -387,6 +404,8 @@ namespace SOLRAZO.Platform.ProcMgmt
 
                             LogHelper.Debug(string.Format("GetSystemAndUserProcesses() Error occured while getting the processes info for PID [{0}] for session [{1}] name [{2}] Error [{3}]", proc.Id, proc.SessionId, proc.ProcessName, exp));
                         }
+
+                        proc.Dispose();
                     }
                 }
             }
