@@ -1,5 +1,7 @@
 using SOLRAZO.Platform.ServiceHelper;
+using SOLRAZO.Platform.ServiceHelper.Models;
 using System;
+using System.Threading;
 using Xunit;
 
 namespace Security.Tests
@@ -15,6 +17,13 @@ namespace Security.Tests
             Assert.Equal(0, response.ExitCode);
             Assert.Equal("hello", response.Output.Trim());
             Assert.Equal(response.Output, response.ResponseMessage);
+
+            // More output than a pipe holds
+            ExecuteCMDResponse large = null;
+            var command = new Thread(() => large = CommandExecutionHelper.ExecuteCMDCommand("seq 100000")) { IsBackground = true };
+            command.Start();
+            Assert.True(command.Join(30000));
+            Assert.EndsWith("\n99999\n100000\n", large.Output);
         }
 
         [Fact]

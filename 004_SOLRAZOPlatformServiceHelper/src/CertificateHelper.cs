@@ -186,8 +186,8 @@ namespace SOLRAZO.Platform.ServiceHelper
                             response.ResponseMessage += addFirewallRuleRes.ResponseMessage;
                         }
 
-                        //Everytging goes well
-                        response.ResponseCode = 0;
+                        //Everything goes well once the certificate is bound to the port
+                        response.ResponseCode = bindCertToPortRes.ResponseCode;
 
                         response.ResponseMessage = Regex.Replace(response.ResponseMessage, @"\t|\n|\r", "");
                     }
@@ -558,7 +558,7 @@ namespace SOLRAZO.Platform.ServiceHelper
 
             try
             {
-                var startInfo = new Process
+                using (var startInfo = new Process
                 {
                     StartInfo = new ProcessStartInfo
                     {
@@ -567,12 +567,13 @@ namespace SOLRAZO.Platform.ServiceHelper
                         WorkingDirectory = Directory.GetParent(MakeInstallerPath).FullName,
                         WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden
                     }
-                };
-
-                startInfo.Start();
-                if (IsWaitForExit)
+                })
                 {
-                    startInfo.WaitForExit();
+                    startInfo.Start();
+                    if (IsWaitForExit)
+                    {
+                        startInfo.WaitForExit();
+                    }
                 }
 
                 response.ResponseCode = 0;

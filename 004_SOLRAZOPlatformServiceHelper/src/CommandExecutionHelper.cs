@@ -39,13 +39,17 @@ namespace SOLRAZO.Platform.ServiceHelper
                     RedirectStandardOutput = true
                 });
 
+                // Read both outputs while the command runs, so that it never waits on a full pipe
+                var output = process.StandardOutput.ReadToEndAsync();
+                var error = process.StandardError.ReadToEndAsync();
+
                 if (IsWaitForExit)
                 {
                     process.WaitForExit();
                 }
 
-                response.Output = process.StandardOutput.ReadToEnd();
-                response.Error = process.StandardError.ReadToEnd();
+                response.Output = output.Result;
+                response.Error = error.Result;
                 response.ExitCode = process.ExitCode;
                 process.Close();
 
