@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using System;
 using System.IO;
+using System.Linq;
 using WatermarkHelper;
 using Xunit;
 
@@ -89,6 +90,13 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void StartingTheWatermarkServiceReportsItsFailure()
+        {
+            // This host has no service manager: the start can only fail
+            Assert.ThrowsAny<Exception>(() => new ServiceManager().StartService());
+        }
+
+        [Fact]
         public void CipherHelpersRoundTripAndHash()
         {
             string cipher = CipherEncryptionHelper.Encrypt("plain text");
@@ -98,8 +106,18 @@ namespace Security.Tests
             Assert.NotEqual("plain text", cipher);
             Assert.Equal("plain text", CipherEncryptionHelper.Decrypt(cipher));
             Assert.Equal("plain text", CipherEncryptionHelper.OldDecrypt(oldCipher));
+            Assert.Equal("900150983CD24FB0D6963F7D28E17F72", string.Concat(CipherEncryptionHelper.GetMD5("abc").Select(x => ((int)x).ToString("X2"))));
 #pragma warning restore CS0618
             Assert.Equal("BA7816BF8F01CFEA414140DE5DAE2223B00361A396177A9CB410FF61F20015AD", CipherEncryptionHelper.GetHash("abc"));
+
+            // A file that is open for reading elsewhere
+            string file = Path.Combine(Path.GetTempPath(), "security-tests", "abc.txt");
+            File.WriteAllText(file, "abc");
+            using (File.OpenRead(file))
+            {
+                Assert.Equal("BA7816BF8F01CFEA414140DE5DAE2223B00361A396177A9CB410FF61F20015AD", CipherEncryptionHelper.GetSHA256SumStr(file));
+                Assert.Equal(32, CipherEncryptionHelper.GetSHA256Sum(file).Length);
+            }
             Assert.Throws<Exception>(() => CipherEncryptionHelper.Decrypt("ABC"));
             Assert.Throws<Exception>(() => CipherEncryptionHelper.Decrypt("ZZ"));
         }

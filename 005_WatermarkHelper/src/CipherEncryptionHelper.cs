@@ -195,7 +195,7 @@ namespace WatermarkHelper
                 MD5CryptoServiceProvider x = new MD5CryptoServiceProvider();
                 byte[] bs = (new ASCIIEncoding()).GetBytes(yourString);
                 bs = x.ComputeHash(bs);
-                strMD5Hash = new ASCIIEncoding().GetString(bs);
+                strMD5Hash = Encoding.GetEncoding("ISO-8859-1").GetString(bs);
             }
             catch (Exception)
             {
@@ -254,7 +254,7 @@ namespace WatermarkHelper
             byte[] CheckSum = null;
             try
             {
-                using (FileStream fs = new FileStream(FilePath, FileMode.Open))
+                using (FileStream fs = new FileStream(FilePath, FileMode.Open, FileAccess.Read))
                 {
                     fs.Position = 0;
                     SHA256CryptoServiceProvider sha256 = new SHA256CryptoServiceProvider();
@@ -274,7 +274,7 @@ namespace WatermarkHelper
             byte[] CheckSum = null;
             try
             {
-                using (FileStream fs = new FileStream(FilePath, FileMode.Open))
+                using (FileStream fs = new FileStream(FilePath, FileMode.Open, FileAccess.Read))
                 {
                     fs.Position = 0;
                     SHA256CryptoServiceProvider sha256 = new SHA256CryptoServiceProvider();

@@ -160,15 +160,16 @@ namespace WatermarkHelper
             try
             {
 
-                RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
-
-                if (chkStartUp)
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true))
                 {
-                    key.SetValue(ApplicationEXEName, GetEXEPath);
-                }
-                else
-                {
-                    key.DeleteValue(ApplicationEXEName, false);
+                    if (chkStartUp)
+                    {
+                        key.SetValue(ApplicationEXEName, GetEXEPath);
+                    }
+                    else
+                    {
+                        key.DeleteValue(ApplicationEXEName, false);
+                    }
                 }
             }
             catch (Exception exception)
@@ -184,15 +185,16 @@ namespace WatermarkHelper
             try
             {
 
-                RegistryKey key = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
-
-                if (chkStartUp)
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true))
                 {
-                    key.SetValue(ApplicationEXEName, GetEXEPath);
-                }
-                else
-                {
-                    key.DeleteValue(ApplicationEXEName, false);
+                    if (chkStartUp)
+                    {
+                        key.SetValue(ApplicationEXEName, GetEXEPath);
+                    }
+                    else
+                    {
+                        key.DeleteValue(ApplicationEXEName, false);
+                    }
                 }
             }
             catch (Exception exception)
@@ -457,11 +459,15 @@ namespace WatermarkHelper
         {
             try
             {
-                System.IO.Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("WatermarkHelper.Resources.Logo.png");
-                if (stream != null)
+                using (System.IO.Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("WatermarkHelper.Resources.Logo.png"))
                 {
-                    Bitmap image = new Bitmap(stream);
-                    image.Save(path);
+                    if (stream != null)
+                    {
+                        using (Bitmap image = new Bitmap(stream))
+                        {
+                            image.Save(path);
+                        }
+                    }
                 }
             }
             catch (Exception ex)

@@ -20,6 +20,11 @@ namespace WatermarkHelper
             }
             catch (Exception)
             {
+                throw;
+            }
+            finally
+            {
+                serviceController.Dispose();
             }
         }
 
@@ -27,8 +32,10 @@ namespace WatermarkHelper
         {
             try
             {
-                ServiceController serviceController = new ServiceController(WatermarkServiceName);
-                return serviceController.Status;
+                using (ServiceController serviceController = new ServiceController(WatermarkServiceName))
+                {
+                    return serviceController.Status;
+                }
             }
             catch (Exception)
             {
@@ -48,6 +55,10 @@ namespace WatermarkHelper
             catch (Exception)
             {
                 throw;
+            }
+            finally
+            {
+                serviceController.Dispose();
             }
         }
     }
