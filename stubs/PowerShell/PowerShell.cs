@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Mono.Security.Authenticode;
 
@@ -49,28 +48,25 @@ namespace System.Management.Automation
             object filePath;
             if (_parameters.TryGetValue("FilePath", out filePath) && File.Exists(filePath as string))
             {
-                var signature = new Signature() { Status = GetStatus((string)filePath) };
-                try
+                // The trusted roots as they are now, as on Windows, not as Mono read them first
+                Mono.Security.X509.X509StoreManager.CurrentUser.TrustedRoot.Clear();
+                Mono.Security.X509.X509StoreManager.LocalMachine.TrustedRoot.Clear();
+
+                var authenticode = new AuthenticodeDeformatter((string)filePath);
+                var signature = new Signature() { Status = GetStatus(authenticode.Reason) };
+                if (authenticode.SigningCertificate != null)
                 {
-                    signature.SignerCertificate = new X509Certificate2(X509Certificate.CreateFromSignedFile((string)filePath));
-                }
-                catch (CryptographicException)
-                {
-                    // Not signed: a signature with no signer, as PowerShell gives
+                    signature.SignerCertificate = new X509Certificate2(authenticode.SigningCertificate.RawData);
                 }
                 results.Add(new PSObject(signature));
             }
             return results;
         }
 
-        private static SignatureStatus GetStatus(string filePath)
+        private static SignatureStatus GetStatus(int reason)
         {
-            // The trusted roots as they are now, as on Windows, not as Mono read them first
-            Mono.Security.X509.X509StoreManager.CurrentUser.TrustedRoot.Clear();
-            Mono.Security.X509.X509StoreManager.LocalMachine.TrustedRoot.Clear();
-
             // Mono's reason: 0 valid, 1 not signed, 2 hash mismatch, 6 root not trusted
-            switch (new AuthenticodeDeformatter(filePath).Reason)
+            switch (reason)
             {
                 case 0:
                     return SignatureStatus.Valid;
