@@ -7,7 +7,7 @@ namespace EvteNo
     public class CommunicationData
     {
         public int Command { get; set; }
-        public string Mssg { get; set; }
+        public string Message { get; set; }
 
         public AppCommand CommandEnum
         {

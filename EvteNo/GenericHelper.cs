@@ -30,7 +30,7 @@ namespace EvteNo
             return null;
         }
 
-        public static int? GetProcessByName(string processName)
+        public static int? GetProcessSessionIDByName(string processName)
         {
             try
             {
@@ -50,7 +50,7 @@ namespace EvteNo
 
         public static int AvailablePort()
         {
-            var rand = -1;
+            var port = -1;
             try
             {
                 using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
@@ -58,13 +58,13 @@ namespace EvteNo
                     var ipe = new IPEndPoint(IPAddress.Any, 0);
                     socket.Bind(ipe);
                     ipe = (IPEndPoint)socket.LocalEndPoint;
-                    rand = ipe.Port;
+                    port = ipe.Port;
                 }
             }
             catch (Exception)
             { }
 
-            return rand;
+            return port;
         }
 
         public static IEnumerable<TSource> DistinctBy<TSource, TKey>(this IEnumerable<TSource> source, Func<TSource, TKey> keySelector)
@@ -181,8 +181,7 @@ namespace EvteNo
         {
             try
             {
-                var creationDate = File.GetCreationTime(fileName);
-                return creationDate;
+                return File.GetCreationTime(fileName);
             }
             catch (Exception e)
             {
@@ -196,8 +195,7 @@ namespace EvteNo
         {
             try
             {
-                var lastWriteDate = File.GetLastWriteTime(fileName);
-                return lastWriteDate;
+                return File.GetLastWriteTime(fileName);
             }
             catch (Exception e)
             {
@@ -215,15 +213,13 @@ namespace EvteNo
                 return null;
             }
 
-            var fileInfo = new EvteNo.FileInfo()
+            return new FileInfo()
             {
                 Path = fileName,
                 Md5Sum = GetChecksum(fileName),
                 SignedByInfos = GetSignedBy(fileName),
                 Version = GetVersion(fileName)
             };
-
-            return fileInfo;
         }
     }
 }

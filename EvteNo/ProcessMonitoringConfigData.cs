@@ -30,7 +30,7 @@ namespace EvteNo
 
         public List<string> Version { get; set; }
 
-        public List<string> MdSum { get; set; }
+        public List<string> Md5Sum { get; set; }
 
         public string SignBy { get; set; }
 
@@ -44,7 +44,7 @@ namespace EvteNo
                 return false;
             }
 
-            return Equals(Version, other.Version) && Equals(Path, other.Path) && Equals(MdSum, other.MdSum) && Equals(SignBy, other.SignBy) && SessionID == other.SessionID;
+            return Equals(Version, other.Version) && Equals(Path, other.Path) && Equals(Md5Sum, other.Md5Sum) && Equals(SignBy, other.SignBy) && SessionID == other.SessionID;
         }
 
         public override int GetHashCode()

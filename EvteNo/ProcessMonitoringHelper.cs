@@ -14,7 +14,7 @@ namespace EvteNo
     {
         public static BlockingCollection<ProcMonitorLogInfo> ProcMonitorLogs { get; set; } = new BlockingCollection<ProcMonitorLogInfo>();
 
-        public static ConcurrentDictionary<int, MonitoringApplication> MonitoredProcessInfo { get; set; } = new ConcurrentDictionary<int, EvteNo.MonitoringApplication>();
+        public static ConcurrentDictionary<int, MonitoringApplication> MonitoredProcessInfo { get; set; } = new ConcurrentDictionary<int, MonitoringApplication>();
 
         public static List<MonitoringApplication> MonitoringApps { get; set; } = new List<MonitoringApplication>();
 
@@ -110,7 +110,7 @@ namespace EvteNo
 
             Logger.Instance.Debug($"File info extracted as [{JsonConvert.SerializeObject(fileInfo)}]");
 
-            if (monitoringInfo.MdSum != null && monitoringInfo.MdSum.Count > 0 && !monitoringInfo.MdSum.Any(x => x.Equals(fileInfo.Md5Sum, StringComparison.OrdinalIgnoreCase)))
+            if (monitoringInfo.Md5Sum != null && monitoringInfo.Md5Sum.Count > 0 && !monitoringInfo.Md5Sum.Any(x => x.Equals(fileInfo.Md5Sum, StringComparison.OrdinalIgnoreCase)))
             {
                 return false;
             }
@@ -211,7 +211,7 @@ namespace EvteNo
                     }
                 }
 
-                IntermediateClosedProcess.Clear(); ;
+                IntermediateClosedProcess.Clear();
             }
 
             return true;
@@ -291,7 +291,7 @@ namespace EvteNo
 
                 MonitoringApplication monitoringInfo = new MonitoringApplication()
                 {
-                    MdSum = app.md5,
+                    Md5Sum = app.md5,
                     Path = app.path,
                     SignBy = app.signby,
                     Version = app.version
@@ -311,7 +311,7 @@ namespace EvteNo
 
                     MonitoringApplication monitoringInfoForZeroCont = new MonitoringApplication()
                     {
-                        MdSum = app.md5,
+                        Md5Sum = app.md5,
                         Path = app.path,
                         SignBy = app.signby,
                         Version = app.version,
@@ -349,7 +349,7 @@ namespace EvteNo
                 }
             }
 
-            HySecureClientSessionID = GenericHelper.GetProcessByName("vFVPNClientExe");
+            HySecureClientSessionID = GenericHelper.GetProcessSessionIDByName("vFVPNClientExe");
         }
     }
 }

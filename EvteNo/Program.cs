@@ -11,7 +11,7 @@ namespace EvteNo
             Logger.Instance.Info($"Starting the {GenericInformation.AppName} [{GenericInformation.AppShortName}]");
 
             OSInfoHelper.GetOsInfo();
-            RegistryHelper.ReadnAndUpdateAppConfigHKLM();
+            RegistryHelper.ReadAndUpdateAppConfigHKLM();
 
             new Thread(NotificationHelper.ProcessNotification) { IsBackground = true }.Start();
 

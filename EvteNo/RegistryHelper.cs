@@ -14,7 +14,7 @@ namespace EvteNo
 
         public static string AppCtrlNotificationWaitTime { get; } = "notification_wait_time";
 
-        public static void ReadnAndUpdateAppConfigHKLM()
+        public static void ReadAndUpdateAppConfigHKLM()
         {
             using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             {
@@ -43,7 +43,7 @@ namespace EvteNo
             }
         }
 
-        private static bool GetBoolenValue(RegistryKey hyKey, string subKeyName, string defaultValue)
+        private static bool GetBooleanValue(RegistryKey hyKey, string subKeyName, string defaultValue)
         {
 
             var value = (string)hyKey.GetValue(subKeyName);

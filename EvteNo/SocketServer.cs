@@ -209,7 +209,7 @@ namespace EvteNo
                     }
                     return AppCommandResponse.APWL_ERROR;
                 case AppCommand.APP_WHITELIST_DATA:
-                    if (ProcMgmtHelper.StartProcessMgmt(data.Mssg))
+                    if (ProcMgmtHelper.StartProcessMgmt(data.Message))
                     {
                         return AppCommandResponse.APWL_SUCCESS;
                     }
@@ -227,19 +227,19 @@ namespace EvteNo
                     }
                     return AppCommandResponse.APWL_ERROR;
                 case AppCommand.UPDATE_SHOW_NOTIFICATION_STATE:
-                    if (ProcMgmtHelper.UpdateNotificationShowState(data.Mssg))
+                    if (ProcMgmtHelper.UpdateNotificationShowState(data.Message))
                     {
                         return AppCommandResponse.APWL_SUCCESS;
                     }
                     return AppCommandResponse.APWL_ERROR;
                 case AppCommand.MONITOR_PROCESS:
-                    if (ProcMgmtHelper.ProcessAppMonitoring(data.Mssg))
+                    if (ProcMgmtHelper.ProcessAppMonitoring(data.Message))
                     {
                         return AppCommandResponse.APWL_SUCCESS;
                     }
                     return AppCommandResponse.APWL_ERROR;
                 case AppCommand.MONITOR_HYSECURE_CLIENT_STATE:
-                    if (ProcMgmtHelper.MonitorHySecureClientState(data.Mssg))
+                    if (ProcMgmtHelper.MonitorHySecureClientState(data.Message))
                     {
                         return AppCommandResponse.APWL_SUCCESS;
                     }

@@ -10,7 +10,7 @@ namespace EvteNo.Models
         public int Command { get => (int)CommandEnum; set => CommandEnum = (AppCommand)value; }
 
         [JsonProperty("message", NullValueHandling = NullValueHandling.Ignore, DefaultValueHandling = DefaultValueHandling.Ignore)]
-        public string Mssg { get; set; }
+        public string Message { get; set; }
 
         [JsonIgnore]
         public AppCommand CommandEnum { get; set; }
