@@ -80,7 +80,7 @@ namespace SOLRAZO.Platform.ProcMgmt
                 processID = Convert.ToUInt64(processID),
                 action = action,
                 reasonCode = reason,
-                guid = new char[129]
+                guid = new char[Constants.APP_GUID_SIZE]
             };
             GenericHelper.UpdateCharArray(appCtrlEvalResultObj.guid, guid);
             return appCtrlEvalResultObj;

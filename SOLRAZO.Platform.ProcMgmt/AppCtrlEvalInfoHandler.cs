@@ -7,7 +7,7 @@ namespace SOLRAZO.Platform.ProcMgmt
 {
     internal class AppCtrlEvalInfoHandler
     {
-        private static NamedEvent _AppCtrlEvalInfoEvent = new NamedEvent("WELNETOR_APP_CTRL_EVAL_INFO", true);
+        private static NamedEvent _AppCtrlEvalInfoEvent = new NamedEvent(Constants.AppCtrlEvalInfo, true);
         private bool _MoreRecordExist;
 
         private int evalBufSize = Marshal.SizeOf(typeof(APPCTRLEVALINFOWRAP));
@@ -19,7 +19,7 @@ namespace SOLRAZO.Platform.ProcMgmt
 
         public AppCtrlEvalInfoHandler()
         {
-            LogHelper.Info("Application control evaluation info structure version used for communication with driver [1]");
+            LogHelper.Info("Application control evaluation info structure version used for communication with driver [" + Constants.APP_CTRL_EVAL_INFO_STRUCTURE_VERSION + "]");
         }
 
         /// <summary>

@@ -7,10 +7,10 @@ namespace SOLRAZO.Platform.ProcMgmt
     [Serializable()]
     internal struct APPCTRLEVALINFO
     {
-        [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.I1, SizeConst = 129)]
+        [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.I1, SizeConst = Constants.APP_GUID_SIZE)]
         public char[] guid;
         public ulong processID;
-        [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.I1, SizeConst = 513)]
+        [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.I1, SizeConst = Constants.FILE_PATH_SIZE)]
         public char[] processPath;
         public uint sessionID;
         public ulong parentPID;
@@ -23,7 +23,7 @@ namespace SOLRAZO.Platform.ProcMgmt
         public byte version;
         public int count;
         public byte moreRecordExist;
-        [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.Struct, SizeConst = 5)]
+        [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.Struct, SizeConst = Constants.MAX_NUM_OF_APP_CTRL_EVAL_INFO_RECORD)]
         public APPCTRLEVALINFO[] appCtrlEvalInfo;
     }
 
@@ -36,7 +36,7 @@ namespace SOLRAZO.Platform.ProcMgmt
     [Serializable()]
     internal struct APPCTRLEVALRESULT
     {
-        [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.I1, SizeConst = 129)]
+        [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.I1, SizeConst = Constants.APP_GUID_SIZE)]
         public char[] guid;
         public ulong processID;
         public ACTION action;

@@ -6,7 +6,7 @@ namespace SOLRAZO.Platform.ProcMgmt
 {
     internal class AppCtrlLogInfoHandler
     {
-        private static NamedEvent _AppCtrlLogInfoEvent = new NamedEvent("WELNETOR_APP_CTRL_LOG", true);
+        private static NamedEvent _AppCtrlLogInfoEvent = new NamedEvent(Constants.AppCtrlLogInfoLog, true);
         private bool _MoreRecordExist;
 
         private int logBufSize = Marshal.SizeOf(typeof(APPCTRLLOGINFOWRAP));
@@ -19,7 +19,7 @@ namespace SOLRAZO.Platform.ProcMgmt
 
         public AppCtrlLogInfoHandler()
         {
-            LogHelper.Info("Application control Log info structure version used for communication with driver [1]");
+            LogHelper.Info("Application control Log info structure version used for communication with driver [" + Constants.APP_CTRL_LOG_INFO_STRUCTURE_VERSION + "]");
         }
 
         /// <summary>

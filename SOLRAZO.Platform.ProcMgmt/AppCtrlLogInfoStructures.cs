@@ -18,7 +18,7 @@ namespace SOLRAZO.Platform.ProcMgmt
         public ushort Milliseconds;
         public uint SessionID;
         public ulong ProcessID;
-        [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.I1, SizeConst = 513)]
+        [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.I1, SizeConst = Constants.FILE_PATH_SIZE)]
         public char[] ProcessPath;
         public ulong ParentPID;
 
@@ -31,7 +31,7 @@ namespace SOLRAZO.Platform.ProcMgmt
         public byte version;
         public int count;
         public byte moreRecordExist;
-        [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.Struct, SizeConst = 5)]
+        [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.Struct, SizeConst = Constants.MAX_NUM_OF_LOGS_IN_APP_CTRL_LOG_RECORD)]
         public APPCTRLLOGINFO[] appCtrlLogInfo;
     }
 

@@ -10,7 +10,7 @@ namespace SOLRAZO.Platform.ProcMgmt
     static class DevicePathMapper
     {
         private static IDictionary<string, string> systemDriveDictionary = new Dictionary<string, string>();
-        private static object _systemDriverDictionaryLock = new object();
+        private static object _systemDriveDictionaryLock = new object();
 
         public static string FromDevicePath(string devicePath)
         {
@@ -40,7 +40,7 @@ namespace SOLRAZO.Platform.ProcMgmt
 
         public static void UpdateSystemDriveMap()
         {
-            lock (_systemDriverDictionaryLock)
+            lock (_systemDriveDictionaryLock)
             {
                 systemDriveDictionary.Clear();
                 foreach (var systemDrive in DriveInfo.GetDrives())
@@ -84,7 +84,7 @@ namespace SOLRAZO.Platform.ProcMgmt
                 processPath = ReplaceFirst(processPath, SystemRootPath, System.Environment.ExpandEnvironmentVariables("%SYSTEMROOT%").ToLower());
             }
 
-            lock (_systemDriverDictionaryLock)
+            lock (_systemDriveDictionaryLock)
             {
                 var driveMatch = systemDriveDictionary.Where(systemDrive => processPath.StartsWith(systemDrive.Value + "\\")).FirstOrDefault();
                 if (driveMatch.Value != null)
@@ -93,7 +93,7 @@ namespace SOLRAZO.Platform.ProcMgmt
                 }
             }
 
-            lock (_systemDriverDictionaryLock)
+            lock (_systemDriveDictionaryLock)
             {
                 UpdateSystemDriveMap();
                 var driveMatch = systemDriveDictionary.Where(systemDrive => processPath.StartsWith(systemDrive.Value + "\\")).FirstOrDefault();

@@ -8,18 +8,18 @@ namespace SOLRAZO.Platform.ProcMgmt
     internal class ProcMonitorLogInfoHandler
     {
         private static Microsoft.Win32.SafeHandles.SafeFileHandle hFileHandle = null;
-        private static NamedEvent _ProcMonitoringLogEvent = new NamedEvent("WELNETOR_PROC_MON_LOG", true);
+        private static NamedEvent _ProcMonitoringLogEvent = new NamedEvent(Constants.ProcMonitorLogInfoLog, true);
         private bool _MoreRecordExist ;
 
-        private static uint uIOCTL_PROC_MONITOR_LOG_EVENT_CALLBACK = CtlOperation.uCTL_CODE(Constants.uFILE_DEVICE_UNKNOWN, 2056u, Constants.uMETHOD_BUFFERED, Constants.uFILE_ANY_ACCESS);
+        private static uint uIOCTL_PROC_MONITOR_LOG_EVENT_CALLBACK = CtlOperation.uCTL_CODE(Constants.uFILE_DEVICE_UNKNOWN, 2056, Constants.uMETHOD_BUFFERED, Constants.uFILE_ANY_ACCESS);
 
         int procMonitorBufSize = Marshal.SizeOf(typeof(PROCMONITORLOGINFOWRAP));
 
-        uint uIOCTL_GET_PROC_MONITOR_LOGS = CtlOperation.uCTL_CODE(Constants.uFILE_DEVICE_UNKNOWN, 2057u, Constants.uMETHOD_BUFFERED, Constants.uFILE_ANY_ACCESS);
+        uint uIOCTL_GET_PROC_MONITOR_LOGS = CtlOperation.uCTL_CODE(Constants.uFILE_DEVICE_UNKNOWN, 2057, Constants.uMETHOD_BUFFERED, Constants.uFILE_ANY_ACCESS);
 
         public ProcMonitorLogInfoHandler()
         {
-            LogHelper.Info("Process monitor Log info structure version used for communication with driver [1]");
+            LogHelper.Info("Process monitor Log info structure version used for communication with driver [" + Constants.PROC_MONITOR_LOG_INFO_STRUCTURE_VERSION + "]");
         }
 
         public static bool Initialize()
@@ -92,7 +92,7 @@ namespace SOLRAZO.Platform.ProcMgmt
                                                 ref lpBytesReturned,
                                                 outputBuffer);
 
-                    if (status != 1u)
+                    if (status != 1)
                     {
                         LogHelper.Info(string.Format("RegisterProcMonitorLogInfoEvent() : Process monitor log Info registeration failed Status : [{0}] error code [{1}]", status, Win32Methods.GetLastError()));
                         return false;

@@ -18,7 +18,7 @@ namespace SOLRAZO.Platform.ProcMgmt
         public ushort Milliseconds;
         public ulong ProcessID;
         public int SessionID;
-        [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.I1, SizeConst = 513)]
+        [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.I1, SizeConst = Constants.FILE_PATH_SIZE)]
         public char[] ProcessPath;
     }
 
@@ -29,7 +29,7 @@ namespace SOLRAZO.Platform.ProcMgmt
         public byte version;
         public int count;
         public byte moreRecordExist;
-        [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.Struct, SizeConst = 10)]
+        [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.Struct, SizeConst = Constants.MAX_NUM_OF_PROCESS_MONITOR_LOG_RECORD)]
         public PROCMONITORLOGINFO[] procMonitorLogInfo;
     }
 
